@@ -149,7 +149,7 @@ namespace Call_It
 
     /// <summary>
     /// All timer values are in seconds: a 3600 s total, announcements every 600 s, then every 60 s
-    /// after 3000 s.
+    /// from 3000 s on.
     /// </summary>
     int TimerTotal = 3600;
     int StandardInterval = 600;
@@ -181,11 +181,11 @@ namespace Call_It
       int elapsed_seconds = (int)(DateTime.Now - TimerStarted).TotalSeconds;
       this.AnnounceTimeRemaining();
       // The timer stops once one more countdown tick would pass the total. With 3600 and 60, that
-      // is any elapsed time above 3540 s. After 3000 s the ticks are 60 s apart; before that they
+      // is any elapsed time above 3540 s. From 3000 s on the ticks are 60 s apart; before that they
       // are 600 s apart.
       if (elapsed_seconds + CountdownInterval > TimerTotal) {
         this.tmrAnnounce.Enabled = false;
-      } else if (elapsed_seconds > CountdownStartsAt) {
+      } else if (elapsed_seconds >= CountdownStartsAt) {
         StartTimer(CountdownInterval);
       } else {
         StartTimer(StandardInterval);

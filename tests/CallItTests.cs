@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Timers;
 using Decal.Adapter.Wrappers;
 using Xunit;
 
@@ -47,6 +48,22 @@ namespace Call_It.Tests
       return (T)this.host.Controls[name];
     }
 
+    FieldInfo Field(string name)
+    {
+      return typeof(CallIt).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
+    }
+
+    /// <summary>
+    /// Runs the timer's Elapsed handler as if the timer had been started the given seconds ago.
+    /// </summary>
+    Timer Elapse(int seconds)
+    {
+      Field("TimerStarted").SetValue(this.host.Plugin, DateTime.Now.AddSeconds(-seconds));
+      typeof(CallIt).GetMethod("tmrAnnounce_Elapsed", BindingFlags.Instance | BindingFlags.NonPublic)
+          .Invoke(this.host.Plugin, new object[] { null, null });
+      return (Timer)Field("tmrAnnounce").GetValue(this.host.Plugin);
+    }
+
     [Fact]
     public void StartListsEveryQuestAndSurvivesAMalformedFile()
     {
@@ -56,6 +73,20 @@ namespace Call_It.Tests
       File.WriteAllText(QuestFile, "<Quests><Quest name=");
       Start();
       Assert.Empty(Control<ChoiceWrapper>("chQuest").Text);
+    }
+
+    [Fact]
+    public void TimerTicksEvery600sThenEvery60sFrom3000sAndStopsPast3540s()
+    {
+      Start();
+      Timer timer = Elapse(600);
+      Assert.True(timer.Enabled);
+      Assert.Equal(600000, timer.Interval);
+      Elapse(3000);
+      Assert.True(timer.Enabled);
+      Assert.Equal(60000, timer.Interval);
+      Elapse(3541);
+      Assert.False(timer.Enabled);
     }
   }
 }
