@@ -209,6 +209,8 @@ namespace Call_It
         dbgInf("one");
         dbgInf(ex.Message);
       }
+      // Before the timer is first started there is no time left to announce.
+      if (this.TimerStarted == DateTime.MinValue) return;
       try {
         dbgWrn("now: {0} started: {1}", DateTime.Now, this.TimerStarted);
         TimeSpan span = (DateTime.Now - this.TimerStarted);
@@ -241,6 +243,7 @@ namespace Call_It
       cs.LoginComplete -= new EventHandler(cs_LoginComplete);
       Core.HotkeySystem.Hotkey -= new EventHandler<HotkeyEventArgs>(this.HotkeySystem_Hotkey);
       XmlQuests = null;
+      this.tmrAnnounce.Dispose();
     }
 
     private void cs_LoginComplete(object sender, EventArgs e)
@@ -309,6 +312,8 @@ namespace Call_It
       dbgWrn("Setting up DHS");
       try
       {
+        // Unsubscribing first keeps a second login from running each hotkey twice.
+        Core.HotkeySystem.Hotkey -= new EventHandler<HotkeyEventArgs>(this.HotkeySystem_Hotkey);
         Core.HotkeySystem.Hotkey += new EventHandler<HotkeyEventArgs>(this.HotkeySystem_Hotkey);
         dbgWrn("Adding hotkeys");
         AddHotKey("Call!SendCurrentToFellow", "Send Current Text to Fellow");
@@ -420,8 +425,10 @@ namespace Call_It
       if ((DateTime.Now - this.LastOutputSent).TotalSeconds > (double)1)
         {
           this.LastOutputSent = DateTime.Now;
-          string output_line = OutputLines.Dequeue();
-          ChatOut(output_line);
+          string output_line;
+          // The timer's Elapsed handler enqueues on a thread-pool thread.
+          lock (this.OutputLines) output_line = OutputLines.Dequeue();
+          ChatOut("{0}", output_line);
         }
     }
 
@@ -434,10 +441,11 @@ namespace Call_It
       // Trigger texts are stored lowercased, so matching ignores case.
       if (!QuestStarted) return;
       string text = e.Text.ToLower();
-      dbgWrn(text);
+      dbgWrn("{0}", text);
       // The start trigger is tested first, so a line that matches it and an announce trigger only
-      // restarts the timer. Among announce triggers, only the first match announces.
-      if (text.Contains(this.TimerStartTrigger))
+      // restarts the timer. Among announce triggers, only the first match announces. A quest with
+      // no start trigger leaves it empty, and an empty trigger matches no line.
+      if (this.TimerStartTrigger != "" && text.Contains(this.TimerStartTrigger))
       {
         dbgWrn("Starting Timer");
         this.StartAnnouncementTimer();
@@ -613,8 +621,8 @@ namespace Call_It
     }
     void SetCurrentMessage()
     {
-      // At least one step must be loaded. With no steps, Steps[0] throws
-      // ArgumentOutOfRangeException.
+      // With no steps loaded, as before a quest is started, the shown step is left as it was.
+      if (Steps.Count == 0) return;
       labels[lblCurrentStep].Text = Steps[CurrentStepIndex];
       this.texts[txtCurrentText].Text = Steps[CurrentStepIndex];
     }
@@ -636,7 +644,7 @@ namespace Call_It
       {
         dbgWrn("Enqueue '{1}{0}'", l, prefix);
         string rec = prefix + l;
-        OutputLines.Enqueue(rec);
+        lock (this.OutputLines) OutputLines.Enqueue(rec);
       }
     }
 
@@ -653,7 +661,7 @@ namespace Call_It
     {
       dbgInf("in tell");
       string msg = String.Format("/tell {0}, {1}", to, text);
-      ChatOut(msg);
+      ChatOut("{0}", msg);
     }
 
 

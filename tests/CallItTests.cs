@@ -123,6 +123,9 @@ namespace Call_It.Tests
       this.host.Core.CharacterFilter.RaiseLoginComplete();
       Assert.Equal(16, this.host.Core.HotkeySystem.Titles.Count);
       Assert.All(this.host.Core.HotkeySystem.Titles, title => Assert.StartsWith("Call!", title));
+      Control<TextBoxWrapper>("txtAnnounce1").Text = "one";
+      Hotkey("Call!SendAnnounce1ToLFG");
+      Assert.Equal(new[] { "chat: /lfg one" }, Sent());
     }
 
     [Fact]
@@ -208,13 +211,16 @@ namespace Call_It.Tests
     }
 
     [Fact]
-    public void ATildeSplitsAnAnnouncementAndEmptyPiecesSendNothing()
+    public void ATildeSplitsAnAnnouncementEmptyPiecesSendNothingAndBracesGoAsTyped()
     {
       Start();
       Control<TextBoxWrapper>("txtAnnounce1").Text = "~one~~two~";
       this.host.Click("cmdSendLfg1");
       this.host.Click("cmdSendLfg2");
       Assert.Equal(new[] { "chat: /lfg one", "chat: /lfg two" }, Sent());
+      Control<TextBoxWrapper>("txtAnnounce1").Text = "{one}";
+      this.host.Click("cmdSendLfg1");
+      Assert.Equal(new[] { "chat: /lfg {one}" }, Sent());
     }
 
     [Fact]
@@ -278,6 +284,9 @@ namespace Call_It.Tests
       StartQuest();
       this.host.RaiseChatBoxMessage("Guard says: THE CRYPT GATE OPENS!");
       Assert.InRange((DateTime)Get("TimerStarted"), DateTime.Now.AddSeconds(-5), DateTime.Now);
+      Set("TimerStarted", DateTime.MinValue);
+      this.host.RaiseChatBoxMessage("Guard says: {the crypt gate opens}");
+      Assert.InRange((DateTime)Get("TimerStarted"), DateTime.Now.AddSeconds(-5), DateTime.Now);
     }
 
     [Fact]
@@ -285,10 +294,21 @@ namespace Call_It.Tests
     {
       Start();
       StartQuest();
+      Hotkey("Call!AnnounceTime");
+      Assert.Empty(Sent());
       Set("TimerStarted", DateTime.Now.AddSeconds(-629));
       Hotkey("Call!AnnounceTime");
       this.host.RaiseChatBoxMessage("Ann tells you, how long is left?");
       Assert.Equal(new[] { "chat: /f 50 Minutes Remaining", "chat: /f 50 Minutes Remaining" }, Sent());
+
+      // A quest with no start trigger still answers its announce triggers.
+      File.WriteAllText(QuestFile, "<Quests><Quest name=\"Q\"><AnnounceTrigger text=\"how long\"/></Quest></Quests>");
+      Start();
+      StartQuest();
+      Control<CheckBoxWrapper>("chkReportTime").Checked = true;
+      Set("TimerStarted", DateTime.Now.AddSeconds(-629));
+      this.host.RaiseChatBoxMessage("how long?");
+      Assert.Equal(new[] { "chat: /f 50 Minutes Remaining" }, Sent());
     }
 
     [Fact]
