@@ -283,8 +283,8 @@ namespace Call_It
         XmlQuests.Load(Quests);
         dbgWrn("Loaded document");
        
-        dbgWrn("quest object: {0}", choices[0].ToString());
-        choices[0].Clear();
+        dbgWrn("quest object: {0}", choices[chQuest].ToString());
+        choices[chQuest].Clear();
         dbgWrn("cleared quest choices");
 
         XmlNode quests = XmlQuests.SelectSingleNode("Quests");
@@ -296,8 +296,8 @@ namespace Call_It
           // not listed. The name serves as both the shown text and the value.
           string name = quest.Attributes["name"].Value;
           dbgWrn("Adding name: {0}", name);
-          dbgWrn("b {0}",choices[0].Count);
-          choices[0].Add(name, name);
+          dbgWrn("b {0}",choices[chQuest].Count);
+          choices[chQuest].Add(name, name);
         } 
       }
       catch (Exception ex)
@@ -376,39 +376,39 @@ namespace Call_It
 
     void onClick(object sender, ControlEventArgs args)
     {
-      // Control IDs are taken as 100 plus the matching cmd constant, so case 3 is cmdSendAlg1 and
-      // case 16 is cmdLoadQuest. Buttons with no case here do nothing.
+      // Control IDs are taken as 100 plus the matching cmd constant. Buttons with no case here do
+      // nothing.
       switch (args.Id - 100)
       {        
-        case 3: SendAnnounce("/a ", texts[txtAnnounce1].Text); break;
-        case 7: SendAnnounce("/a ", texts[txtAnnounce2].Text); break;
+        case cmdSendAlg1: SendAnnounce("/a ", texts[txtAnnounce1].Text); break;
+        case cmdSendAlg2: SendAnnounce("/a ", texts[txtAnnounce2].Text); break;
 
-        case 1: SendAnnounce("/lfg ", texts[txtAnnounce1].Text); break;
-        case 5: SendAnnounce("/lfg ", texts[txtAnnounce2].Text); break;
+        case cmdSendLfg1: SendAnnounce("/lfg ", texts[txtAnnounce1].Text); break;
+        case cmdSendLfg2: SendAnnounce("/lfg ", texts[txtAnnounce2].Text); break;
 
-        case 2: SendAnnounce("/general ", texts[txtAnnounce1].Text); break;
-        case 6: SendAnnounce("/general ", texts[txtAnnounce2].Text); break;
+        case cmdSendGen1: SendAnnounce("/general ", texts[txtAnnounce1].Text); break;
+        case cmdSendGen2: SendAnnounce("/general ", texts[txtAnnounce2].Text); break;
 
-        case 4: SendAll(texts[txtAnnounce1].Text); break;
-        case 8: SendAll(texts[txtAnnounce2].Text); break;
+        case cmdSendAll1: SendAll(texts[txtAnnounce1].Text); break;
+        case cmdSendAll2: SendAll(texts[txtAnnounce2].Text); break;
 
-        case 9:
+        case cmdSendCurrentFellow:
           SendAnnounce("/f ", texts[txtCurrentText].Text);
           break;
-        case 10:
+        case cmdSendNextFellow:
           StepMessage();
           SendAnnounce("/f ", texts[txtCurrentText].Text);
           break;
-        case 11:
+        case cmdGoToNextText:
           StepMessage();
           break;
-        case 12:
+        case cmdGoToPriorText:
           this.StepPrior();
           break;
-        case 16:
+        case cmdLoadQuest:
           this.LoadQuest();
           break;
-        case 0:
+        case cmdAddName:
           this.AddName();
           break;
         
