@@ -71,7 +71,7 @@ namespace Call_It
     const int cmdGoToNextText = 11;
     const int cmdGoToPriorText = 12;
     const int cmdAddTextAfterCurrent = 13;
-    const int cmdSaveModifiedTex = 14;
+    const int cmdSaveModifiedText = 14;
     const int cmdCreateQuest = 15;
     const int cmdLoadQuest = 16;
 
