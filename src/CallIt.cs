@@ -213,13 +213,13 @@ namespace Call_It
       if (this.TimerStarted == DateTime.MinValue) return;
       try {
         dbgWrn("now: {0} started: {1}", DateTime.Now, this.TimerStarted);
-        TimeSpan span = (DateTime.Now - this.TimerStarted);
+        TimeSpan span = DateTime.Now - this.TimerStarted;
         dbgWrn("elapsed: {0} total:{1}", (int)span.TotalSeconds, this.TimerTotal);
         int elapsed_seconds = (int)span.TotalSeconds;
 
         // Adding 30 seconds before the integer divide rounds to the nearest minute. With a total
         // of 3600, 629 s elapsed gives 3001/60 = 50, and 631 s gives 2999/60 = 49.
-        int remaining_minutes = (this.TimerTotal + (30) - elapsed_seconds) / 60;
+        int remaining_minutes = (this.TimerTotal + 30 - elapsed_seconds) / 60;
         string reply = String.Format("{0} Minutes Remaining", remaining_minutes);
         SendAnnounce("/f ", reply);
       } catch (Exception ex) {
@@ -422,7 +422,7 @@ namespace Call_It
         
       // Sends at most one queued line per server message, and only when more than a second has
       // passed since the last one. Queued lines wait until the next ServerDispatch arrives.
-      if ((DateTime.Now - this.LastOutputSent).TotalSeconds > (double)1)
+      if ((DateTime.Now - this.LastOutputSent).TotalSeconds > 1)
         {
           this.LastOutputSent = DateTime.Now;
           string output_line;
@@ -643,8 +643,7 @@ namespace Call_It
       foreach (string l in lines)
       {
         dbgWrn("Enqueue '{1}{0}'", l, prefix);
-        string rec = prefix + l;
-        lock (this.OutputLines) OutputLines.Enqueue(rec);
+        lock (this.OutputLines) OutputLines.Enqueue(prefix + l);
       }
     }
 
